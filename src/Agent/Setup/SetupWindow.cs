@@ -1,0 +1,4 @@
+namespace Fernsteuerung.Agent.Setup;
+
+/// <summary>Zustand eines Schritts der Ersteinrichtung.</summary>
+internal enum StepState { Running, Done, Failed }
