@@ -1,5 +1,6 @@
 using Fernsteuerung.Agent.App;
 using Fernsteuerung.Agent.Config;
+using Fernsteuerung.Agent.Licensing;
 using Fernsteuerung.Agent.Service;
 using Fernsteuerung.Agent.Setup;
 using Fernsteuerung.Agent.Ui;
@@ -8,6 +9,47 @@ namespace Fernsteuerung.Agent;
 
 internal static class Program
 {
+    [STAThread]
+    private static int Main(string[] args)
+    {
+        if (args.Length > 0 && args[0].Equals(LicenseTool.Argument, StringComparison.OrdinalIgnoreCase))
+            return LicenseTool.Run(args);
+
+        var options = CommandLineOptions.Parse(args);
+        if (options.Error != null)
+        {
+            StartUi();
+            Dialogs.ShowText("Welrovan", options.Error + Environment.NewLine + Environment.NewLine + CommandLineOptions.HelpText);
+            return 2;
+        }
+        if (options.ShowHelp)
+        {
+            StartUi();
+            Dialogs.ShowText("Welrovan – Hilfe", CommandLineOptions.HelpText);
+            return 0;
+        }
+
+        var store = new ConfigStore(options.DataDir);
+        if (options.SetPassword)
+        {
+            StartUi();
+            return SetPassword(store, store.Load(), ServiceSetup.IsInstalled());
+        }
+
+        Dialogs.Info("Diese Betriebsart ist in dieser Fassung noch nicht verfügbar.");
+        return 1;
+    }
+
+    /// <summary>Das WPF-Anwendungsobjekt mit den gemeinsamen Farben – die Fenster brauchen es.</summary>
+    private static DexApp StartUi()
+    {
+        if (System.Windows.Application.Current is DexApp running)
+            return running;
+        var app = new DexApp();
+        app.InitializeComponent();
+        return app;
+    }
+
     private static int SetPassword(ConfigStore store, AgentConfig config, bool serviceInstalled)
     {
         if (Console.IsInputRedirected)
@@ -16,7 +58,7 @@ internal static class Program
         }
         else
         {
-            var password = PasswordWindow.Ask(firstRun: config.PasswordHash == null);
+            var password = PasswordWindow.Ask(null, firstRun: config.PasswordHash == null);
             if (password == null) return 1;
             Security.PasswordHasher.SetPassword(config, password);
         }
