@@ -1,0 +1,98 @@
+using System.Buffers.Binary;
+using System.IO.Compression;
+using System.Text;
+using Fernsteuerung.Agent.Capture;
+using Fernsteuerung.Agent.Input;
+using Xunit;
+
+namespace Welrovan.Tests;
+
+public sealed class InputTests
+{
+    [Fact]
+    public void PngSizeComesFromTheHeader()
+    {
+        Assert.True(ClipboardService.TryPngSize(Png(3, 2), out var width, out var height));
+        Assert.Equal((3, 2), (width, height));
+    }
+
+    [Theory]
+    [InlineData("signature")]
+    [InlineData("truncated")]
+    [InlineData("chunk")]
+    [InlineData("zero")]
+    public void BrokenPngHasNoSize(string damage)
+    {
+        var png = Png(3, 2);
+        switch (damage)
+        {
+            case "signature": png[1] = (byte)'J'; break;
+            case "truncated": png = png[..20]; break;
+            case "chunk": png[12] = (byte)'X'; break;
+            case "zero": BinaryPrimitives.WriteInt32BigEndian(png.AsSpan(16), 0); break;
+        }
+
+        Assert.False(ClipboardService.TryPngSize(png, out var width, out var height));
+        Assert.Equal((0, 0), (width, height));
+    }
+
+    [Fact]
+    public void FloatSamplesBecomeClampedLittleEndianPcm()
+    {
+        var pcm = new byte[10];
+        AudioStream.ToPcm16([0f, 1f, -1f, 1.5f, -2f], pcm);
+        Assert.Equal(new byte[] { 0x00, 0x00, 0xFF, 0x7F, 0x01, 0x80, 0xFF, 0x7F, 0x01, 0x80 }, pcm);
+    }
+
+    [Fact]
+    public void ComboPressesInOrderAndReleasesInReverseSkippingUnknownCodes()
+    {
+        var inputs = InputInjector.ComboInputs(["ControlLeft", "Unbekannt", "ArrowUp"]);
+
+        // SCANCODE 0x08, EXTENDEDKEY 0x01, KEYUP 0x02
+        Assert.Equal(new (ushort, uint)[] { (0x1D, 0x08), (0x48, 0x09), (0x48, 0x0B), (0x1D, 0x0A) },
+            inputs.Select(i => (i.u.ki.wScan, i.u.ki.dwFlags)));
+    }
+
+    [Theory]
+    [InlineData("AudioVolumeMute", 0xAD, 0x01u)]
+    [InlineData("Pause", 0x13, 0x00u)]
+    public void VirtualKeyOnlyEntriesAreExtendedExceptPause(string code, int vk, uint flags)
+    {
+        var input = InputInjector.KeyInput(KeyMap.ByCode[code], down: true);
+        Assert.Equal(((ushort)vk, (ushort)0, flags), (input.u.ki.wVk, input.u.ki.wScan, input.u.ki.dwFlags));
+    }
+
+    /// <summary>Ein echtes PNG (RGBA, 8 Bit) mit gültigen Prüfsummen.</summary>
+    private static byte[] Png(int width, int height)
+    {
+        var header = new byte[13];
+        BinaryPrimitives.WriteInt32BigEndian(header, width);
+        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
+        header[8] = 8;
+        header[9] = 6;
+        using var pixels = new MemoryStream();
+        using (var zlib = new ZLibStream(pixels, CompressionLevel.Optimal, leaveOpen: true))
+            zlib.Write(new byte[(1 + width * 4) * height]);
+        using var png = new MemoryStream();
+        png.Write([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
+        Chunk(png, "IHDR", header);
+        Chunk(png, "IDAT", pixels.ToArray());
+        Chunk(png, "IEND", []);
+        return png.ToArray();
+    }
+
+    private static void Chunk(Stream png, string type, byte[] data)
+    {
+        var body = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+        var length = new byte[4];
+        BinaryPrimitives.WriteInt32BigEndian(length, data.Length);
+        var crc = ~body.Aggregate(~0u, (c, b) =>
+            Enumerable.Range(0, 8).Aggregate(c ^ b, (r, _) => (r >> 1) ^ (0xEDB88320u & (0u - (r & 1)))));
+        var tail = new byte[4];
+        BinaryPrimitives.WriteUInt32BigEndian(tail, crc);
+        png.Write(length);
+        png.Write(body);
+        png.Write(tail);
+    }
+}
