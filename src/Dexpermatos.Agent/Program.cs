@@ -14,6 +14,9 @@ internal static class Program
     {
         if (args.Length > 0 && args[0].Equals(LicenseTool.Argument, StringComparison.OrdinalIgnoreCase))
             return LicenseTool.Run(args);
+        // Interne Prüfläufe, nicht in der Hilfe.
+        if (args.Length > 1 && args[0].Equals("--h264-test", StringComparison.OrdinalIgnoreCase))
+            return Capture.H264Test.Run(args[1], args.ElementAtOrDefault(2));
 
         var options = CommandLineOptions.Parse(args);
         if (options.Error != null)
@@ -34,6 +37,19 @@ internal static class Program
         {
             StartUi();
             return SetPassword(store, store.Load(), ServiceSetup.IsInstalled());
+        }
+
+        if (options.Diagnose)
+        {
+            StartUi();
+            Dialogs.ShowResult("Diagnose", () => Diagnostics.Run(store, store.Load(), serviceMode: false));
+            return 0;
+        }
+        if (options.Benchmark)
+        {
+            StartUi();
+            Dialogs.ShowResult("Leistungstest", () => Benchmark.RunText(), "\uEC4A");
+            return 0;
         }
 
         Dialogs.Info("Diese Betriebsart ist in dieser Fassung noch nicht verfügbar.");
