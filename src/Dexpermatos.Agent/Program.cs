@@ -32,6 +32,9 @@ internal static class Program
             return 0;
         }
 
+        if (options.SessionAgent)
+            return SessionAgent.Run(options);
+
         var store = new ConfigStore(options.DataDir);
         if (options.SetPassword)
         {

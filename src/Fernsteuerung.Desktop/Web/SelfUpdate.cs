@@ -24,7 +24,7 @@ internal sealed class SelfUpdate(string dataDir, RuntimeSettings settings, Sessi
         false;
 
     /// <summary>Der letzte Update-Versuch, für die Anzeige.</summary>
-    public RemoteUpdate.Result Recent() =>
+    public RemoteUpdate.Result? Recent() =>
         RemoteUpdate.Recent(dataDir);
 
     /// <summary>

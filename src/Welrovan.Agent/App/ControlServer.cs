@@ -222,11 +222,11 @@ internal sealed class ControlServer : IDisposable
             sessions = live.Select(s => new { peer = s.Peer, since = s.Since, address = s.Address }),
             history = history.Select(h => new { peer = h.Peer, address = h.Address, when = h.When, seconds = h.Seconds, kind = h.Kind }),
             service = _host.ServiceMode,
-            isElevated = Elevation.OwnLevel,
+            level = Elevation.OwnLevel,
             canChange,
-            hasPassword = _host.HasPassword,
+            passwordSet = _host.HasPassword,
             license = LicenseInfo.From(_host.License),
-            logPath = Path.Combine(_host.DataDir, "agent.log"),
+            logFile = Path.Combine(_host.DataDir, "agent.log"),
         };
     }
 
@@ -269,7 +269,7 @@ internal sealed class ControlServer : IDisposable
                     break;
                 case "disconnect":
                     RequireAdmin();
-                    _host.Sessions.DisconnectAll(lockSession: false);
+                    _host.Sessions.DisconnectAll(goingAway: true);
                     break;
                 case "licenseActivate":
                 {

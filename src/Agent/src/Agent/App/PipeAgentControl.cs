@@ -140,7 +140,7 @@ internal sealed class PipeAgentControl : IAgentControl, IDisposable
                 continue;
             using var doc = JsonDocument.Parse(line);
             var root = doc.RootElement;
-            if (root.TryGetProperty("ev", out var ev))
+            if (root.TryGetProperty("op", out var ev))
             {
                 switch (ev.GetString())
                 {
