@@ -17,6 +17,8 @@ internal static class Program
         // Interne Prüfläufe, nicht in der Hilfe.
         if (args.Length > 1 && args[0].Equals("--h264-test", StringComparison.OrdinalIgnoreCase))
             return Capture.H264Test.Run(args[1], args.ElementAtOrDefault(2));
+        if (args.Length > 1 && args[0].Equals("--vorschau", StringComparison.OrdinalIgnoreCase))
+            return UiPreview.Render(StartUi(), args[1]);
 
         var options = CommandLineOptions.Parse(args);
         if (options.Error != null)
@@ -32,16 +34,24 @@ internal static class Program
             return 0;
         }
 
+        if (options.Service)
+            return AgentService.Run();
         if (options.SessionAgent)
             return SessionAgent.Run(options);
+        if (options.Uninstall)
+        {
+            StartUi();
+            return Uninstaller.Run();
+        }
 
         var store = new ConfigStore(options.DataDir);
+        if (options.Update)
+            return Updater.Run(store.DataDir, options.DryRun);
         if (options.SetPassword)
         {
             StartUi();
             return SetPassword(store, store.Load(), ServiceSetup.IsInstalled());
         }
-
         if (options.Diagnose)
         {
             StartUi();
@@ -55,8 +65,79 @@ internal static class Program
             return 0;
         }
 
-        Dialogs.Info("Diese Betriebsart ist in dieser Fassung noch nicht verfügbar.");
-        return 1;
+        // Ohne Optionen: vor der Installation der Assistent, danach das Programm.
+        var plain = !options.ForceAgent && !options.Tray && !options.HasAgentOptions;
+        if (options.Setup || (plain && !InstallInfo.IsInstalled()))
+            return SetupWindow.Run(StartUi(), args);
+        if (options.Tray || (plain && ServiceSetup.IsInstalled()))
+            return RunTray(options.DataDir ?? ConfigStore.MachineDataDir);
+        return RunAgent(store, options);
+    }
+
+    /// <summary>Die Fernsteuerung in diesem Programm: Startbildschirm, Agent, Symbol im Infobereich.</summary>
+    private static int RunAgent(ConfigStore store, CommandLineOptions options)
+    {
+        Log.OpenFile(store.DataDir);
+        var single = SingleInstance.TryAcquire(store.DataDir, out var otherSession);
+        if (single is null)
+        {
+            if (otherSession)
+                Dialogs.Info("Welrovan läuft auf diesem PC bereits in einer anderen Sitzung.");
+            return 0;
+        }
+
+        var app = StartUi();
+        if (options.StarterEvent is { } starter)
+            StarterHandshake.Arm(starter);
+        AgentHost? host = null;
+        LocalAgentControl? control = null;
+        TrayController? tray = null;
+        app.Startup += async (_, _) =>
+        {
+            var splash = options.Autostart ? null : SplashWindow.Open("Fernsteuerung wird gestartet …");
+            var config = store.Load();
+            try
+            {
+                host = await Task.Run(() =>
+                {
+                    var started = new AgentHost(store, config, options, serviceMode: false);
+                    started.StartWithRetry();
+                    return started;
+                });
+            }
+            catch (Exception ex)
+            {
+                splash?.Close();
+                Dialogs.Error(AgentHost.DescribeStartError(ex, options.Port ?? config.EffectivePort));
+                app.Shutdown(1);
+                return;
+            }
+            if (splash is not null)
+                await splash.FinishAsync();
+            control = new LocalAgentControl(host);
+            tray = new TrayController(app, control, single);
+            if (options.Announce)
+                tray.ShowStatus();
+        };
+        var code = app.Run();
+        tray?.Dispose();
+        control?.Dispose();
+        host?.Stop();
+        single.Dispose();
+        return code;
+    }
+
+    /// <summary>Nur das Symbol zum laufenden Dienst (in jeder Benutzersitzung).</summary>
+    private static int RunTray(string dataDir)
+    {
+        using var instance = TrayInstance.TryAcquire(dataDir);
+        if (instance is null)
+            return 0;
+        var app = StartUi();
+        using var control = new PipeAgentControl(dataDir);
+        control.Start();
+        using var tray = new TrayController(app, control, instance);
+        return app.Run();
     }
 
     /// <summary>Das WPF-Anwendungsobjekt mit den gemeinsamen Farben – die Fenster brauchen es.</summary>

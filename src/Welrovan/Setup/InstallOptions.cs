@@ -20,4 +20,4 @@ internal sealed record InstallResult(
     bool Success,
     int Warnings,
     string ExePath,
-    Security.CertificateManager.TlsInfo Tls);
+    Security.CertificateManager.TlsInfo? Tls);

@@ -56,9 +56,9 @@ internal static class UiPreview
         Log.Ok("Fernsteuerung verbunden: 192.168.68.87");
         Log.Info("Bildaufnahme über die Grafikkarte (DXGI).");
 
-        var host = new AgentHost(store, config, CommandLineOptions.Parse([]), standalone: false);
+        var host = new AgentHost(store, config, CommandLineOptions.Parse([]), serviceMode: false);
 
-        var instance = SingleInstance.TryAcquire(store.DataDir, out _, standaloneProbe: false);
+        var instance = SingleInstance.TryAcquire(store.DataDir, out _, forService: false);
 
         using var control = new LocalAgentControl(host);
         var tray = new TrayController(app, control, instance);
@@ -193,16 +193,16 @@ internal static class UiPreview
         private const string Transmitted = "Lizenzschlüssel, PC-Kennung 0F3A-9C21-D4E5-B678 und der Rechnername BUERO-PC.";
         public LicenseInfo License => _pro
             ? new LicenseInfo(
-                Licensed: true, Tier: "PRO", Customer: "Muster GmbH",
-                MaskedKey: "DEXP-7K2M9-•••••-•••••-4XQ1T", Seats: 5,
-                TrialActive: false, TrialEnds: null,
-                Message: "Freigeschaltet für Muster GmbH (5 Arbeitsplätze).",
-                Fingerprint: "0f3a9c21d4e5b6780a1b2c3d4e5f6071", Transmitted: Transmitted)
+                Pro: true, Edition: "PRO", Holder: "Muster GmbH",
+                Key: "DEXP-7K2M9-•••••-•••••-4XQ1T", Seats: 5,
+                Site: false, Expires: null,
+                Status: "Freigeschaltet für Muster GmbH (5 Arbeitsplätze).",
+                Machine: "0f3a9c21d4e5b6780a1b2c3d4e5f6071", Transmitted: Transmitted)
             : new LicenseInfo(
-                Licensed: false, Tier: "Standard", Customer: "", MaskedKey: "",
-                Seats: 0, TrialActive: false, TrialEnds: null,
-                Message: "PRO ist auf diesem PC nicht freigeschaltet.",
-                Fingerprint: "0f3a9c21d4e5b6780a1b2c3d4e5f6071", Transmitted: Transmitted);
+                Pro: false, Edition: "Standard", Holder: "", Key: "",
+                Seats: 0, Site: false, Expires: null,
+                Status: "PRO ist auf diesem PC nicht freigeschaltet.",
+                Machine: "0f3a9c21d4e5b6780a1b2c3d4e5f6071", Transmitted: Transmitted);
 
         public IReadOnlyList<SessionInfo> Sessions => _available
             ? [new SessionInfo("LAPTOP", DateTime.Now.AddMinutes(-12), Address: "192.168.1.35")]
