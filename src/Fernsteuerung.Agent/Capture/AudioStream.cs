@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Runtime.InteropServices;
+using static Fernsteuerung.Agent.Capture.H264Encoder;
 
 namespace Fernsteuerung.Agent.Capture;
 
@@ -332,8 +333,8 @@ internal sealed class AudioStream : IDisposable
                 Check(SetType(output: false), "AAC-Eingabeformat");
                 Config = ReadConfig();
                 ReadStreamInfo();
-                Check(ProcessMessage(MFT_MESSAGE_NOTIFY_BEGIN_STREAMING), "AAC-Start");
-                Check(ProcessMessage(MFT_MESSAGE_NOTIFY_START_OF_STREAM), "AAC-Start");
+                Check(ProcessMessage(_mft, MFT_MESSAGE_NOTIFY_BEGIN_STREAMING, 0), "AAC-Start");
+                Check(ProcessMessage(_mft, MFT_MESSAGE_NOTIFY_START_OF_STREAM, 0), "AAC-Start");
             }
             catch
             {
@@ -350,8 +351,7 @@ internal sealed class AudioStream : IDisposable
             nint sample = 0;
             try
             {
-                byte* data;
-                Check(Lock(buffer, &data), "AAC-Puffer");
+                Check(Lock(buffer, out var data, out _, out _), "AAC-Puffer");
                 pcm.CopyTo(new Span<byte>(data, pcm.Length));
                 Unlock(buffer);
                 SetCurrentLength(buffer, (uint)pcm.Length);
@@ -363,11 +363,11 @@ internal sealed class AudioStream : IDisposable
                 SetSampleDuration(sample, (long)frames * 10_000_000 / _rate);
                 _frames += frames;
 
-                var hr = ProcessInput(sample);
+                var hr = ProcessInput(_mft, sample);
                 if (hr == MF_E_NOTACCEPTING)
                 {
                     Drain(output);
-                    hr = ProcessInput(sample);
+                    hr = ProcessInput(_mft, sample);
                 }
                 Check(hr, "AAC-Kodierung");
                 Drain(output);
@@ -414,14 +414,11 @@ internal sealed class AudioStream : IDisposable
 
         private static unsafe byte[]? ReadSample(nint sample)
         {
-            nint buffer;
-            if (((delegate* unmanaged[Stdcall]<nint, nint*, int>)Vtbl(sample)[41])(sample, &buffer) < 0)
+            if (ConvertToContiguousBuffer(sample, out var buffer) < 0)
                 return null;
             try
             {
-                byte* data;
-                uint length;
-                if (((delegate* unmanaged[Stdcall]<nint, byte**, uint*, uint*, int>)Vtbl(buffer)[3])(buffer, &data, null, &length) < 0)
+                if (Lock(buffer, out var data, out _, out var length) < 0)
                     return null;
                 try { return new ReadOnlySpan<byte>(data, (int)length).ToArray(); }
                 finally { Unlock(buffer); }
@@ -434,44 +431,35 @@ internal sealed class AudioStream : IDisposable
             Check(MFCreateMediaType(out var type), "Medientyp");
             try
             {
-                SetGuid(type, MF_MT_MAJOR_TYPE, MFMediaType_Audio);
-                SetGuid(type, MF_MT_SUBTYPE, output ? MFAudioFormat_AAC : MFAudioFormat_PCM);
-                SetUInt32(type, MF_MT_AUDIO_BITS_PER_SAMPLE, 16);
-                SetUInt32(type, MF_MT_AUDIO_SAMPLES_PER_SECOND, (uint)_rate);
-                SetUInt32(type, MF_MT_AUDIO_NUM_CHANNELS, (uint)_channels);
+                Check(SetGuid(type, MF_MT_MAJOR_TYPE, MFMediaType_Audio), "Medientyp");
+                Check(SetGuid(type, MF_MT_SUBTYPE, output ? MFAudioFormat_AAC : MFAudioFormat_PCM), "Medientyp");
+                Set(type, MF_MT_AUDIO_BITS_PER_SAMPLE, 16);
+                Set(type, MF_MT_AUDIO_SAMPLES_PER_SECOND, (uint)_rate);
+                Set(type, MF_MT_AUDIO_NUM_CHANNELS, (uint)_channels);
                 if (output)
                 {
-                    SetUInt32(type, MF_MT_AUDIO_AVG_BYTES_PER_SECOND, AacBytesPerSecond);
-                    SetUInt32(type, MF_MT_AAC_PAYLOAD_TYPE, 0); // rohe AAC-Rahmen
+                    Set(type, MF_MT_AUDIO_AVG_BYTES_PER_SECOND, AacBytesPerSecond);
+                    Set(type, MF_MT_AAC_PAYLOAD_TYPE, 0); // rohe AAC-Rahmen
                 }
                 else
                 {
-                    SetUInt32(type, MF_MT_AUDIO_BLOCK_ALIGNMENT, (uint)(_channels * 2));
-                    SetUInt32(type, MF_MT_AUDIO_AVG_BYTES_PER_SECOND, (uint)(_rate * _channels * 2));
+                    Set(type, MF_MT_AUDIO_BLOCK_ALIGNMENT, (uint)(_channels * 2));
+                    Set(type, MF_MT_AUDIO_AVG_BYTES_PER_SECOND, (uint)(_rate * _channels * 2));
                 }
-                return CallTransform(output ? 16 : 15, type);
+                return output ? SetOutputType(_mft, type) : SetInputType(_mft, type);
             }
             finally { Release(ref type); }
         }
 
         /// <summary>AudioSpecificConfig: MF_MT_USER_DATA des Ausgabeformats ohne die 12 Byte HEAACWAVEINFO davor.</summary>
-        private unsafe byte[] ReadConfig()
+        private byte[] ReadConfig()
         {
-            nint type;
-            Check(((delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)Vtbl(_mft)[18])(_mft, 0, &type), "AAC-Format");
+            Check(GetOutputCurrentType(_mft, out var type), "AAC-Format");
             try
             {
-                var key = MF_MT_USER_DATA;
-                byte* blob;
-                uint size;
-                Check(((delegate* unmanaged[Stdcall]<nint, Guid*, byte**, uint*, int>)Vtbl(type)[16])(type, &key, &blob, &size), "AAC-Konfiguration");
-                try
-                {
-                    if (size <= HeaacWaveInfoSize)
-                        throw new InvalidOperationException("Der AAC-Encoder liefert keine AudioSpecificConfig.");
-                    return new ReadOnlySpan<byte>(blob + HeaacWaveInfoSize, (int)size - HeaacWaveInfoSize).ToArray();
-                }
-                finally { CoTaskMemFree((nint)blob); }
+                if (GetBlob(type, MF_MT_USER_DATA) is not { Length: > HeaacWaveInfoSize } blob)
+                    throw new InvalidOperationException("Der AAC-Encoder liefert keine AudioSpecificConfig.");
+                return blob[HeaacWaveInfoSize..];
             }
             finally { Release(ref type); }
         }
@@ -488,47 +476,16 @@ internal sealed class AudioStream : IDisposable
         {
             if (_mft != 0)
             {
-                ProcessMessage(MFT_MESSAGE_NOTIFY_END_STREAMING);
+                ProcessMessage(_mft, MFT_MESSAGE_NOTIFY_END_STREAMING, 0);
                 Release(ref _mft);
             }
             if (_started)
                 MFShutdown();
         }
 
-        // --- IMFTransform / IMFAttributes / IMFSample / IMFMediaBuffer ---
+        // Medien-Foundation-Aufrufe wie beim H.264-Encoder (H264Encoder.Com.cs).
 
-        private unsafe int CallTransform(int slot, nint type) =>
-            ((delegate* unmanaged[Stdcall]<nint, uint, nint, uint, int>)Vtbl(_mft)[slot])(_mft, 0, type, 0);
-
-        private unsafe int ProcessMessage(uint message) =>
-            ((delegate* unmanaged[Stdcall]<nint, uint, nuint, int>)Vtbl(_mft)[23])(_mft, message, 0);
-
-        private unsafe int ProcessInput(nint sample) =>
-            ((delegate* unmanaged[Stdcall]<nint, uint, nint, uint, int>)Vtbl(_mft)[24])(_mft, 0, sample, 0);
-
-        private static unsafe void SetGuid(nint attributes, Guid key, Guid value) =>
-            Check(((delegate* unmanaged[Stdcall]<nint, Guid*, Guid*, int>)Vtbl(attributes)[24])(attributes, &key, &value), "Medientyp");
-
-        private static unsafe void SetUInt32(nint attributes, Guid key, uint value) =>
-            Check(((delegate* unmanaged[Stdcall]<nint, Guid*, uint, int>)Vtbl(attributes)[21])(attributes, &key, value), "Medientyp");
-
-        private static unsafe void SetSampleTime(nint sample, long time) =>
-            ((delegate* unmanaged[Stdcall]<nint, long, int>)Vtbl(sample)[36])(sample, time);
-
-        private static unsafe void SetSampleDuration(nint sample, long duration) =>
-            ((delegate* unmanaged[Stdcall]<nint, long, int>)Vtbl(sample)[38])(sample, duration);
-
-        private static unsafe int AddBuffer(nint sample, nint buffer) =>
-            ((delegate* unmanaged[Stdcall]<nint, nint, int>)Vtbl(sample)[42])(sample, buffer);
-
-        private static unsafe int Lock(nint buffer, byte** data) =>
-            ((delegate* unmanaged[Stdcall]<nint, byte**, uint*, uint*, int>)Vtbl(buffer)[3])(buffer, data, null, null);
-
-        private static unsafe void Unlock(nint buffer) =>
-            ((delegate* unmanaged[Stdcall]<nint, int>)Vtbl(buffer)[4])(buffer);
-
-        private static unsafe void SetCurrentLength(nint buffer, uint length) =>
-            ((delegate* unmanaged[Stdcall]<nint, uint, int>)Vtbl(buffer)[6])(buffer, length);
+        private static void Set(nint type, Guid key, uint value) => Check(SetUInt32(type, key, value), "Medientyp");
 
         [DllImport("mfplat.dll")] private static extern int MFStartup(uint version, uint flags);
         [DllImport("mfplat.dll")] private static extern int MFShutdown();

@@ -4,7 +4,8 @@ namespace Fernsteuerung.Agent.Capture;
 /// COM-Aufrufe des H.264-Encoders über die V-Tabellen der Media-Foundation-Schnittstellen.
 /// Indizes: IUnknown 0–2; IMFAttributes 3–32; IMFActivate, IMFMediaType, IMFSample und
 /// IMFMediaEvent erben von IMFAttributes und beginnen bei 33; IMFTransform 3–25;
-/// IMFMediaEventGenerator, IMFMediaBuffer und ICodecAPI ab 3.
+/// IMFMediaEventGenerator, IMFMediaBuffer und ICodecAPI ab 3. Die internen Aufrufe nutzt auch der AAC-Encoder
+/// von <see cref="AudioStream"/>.
 /// </summary>
 internal sealed partial class H264Encoder
 {
@@ -47,7 +48,7 @@ internal sealed partial class H264Encoder
         finally { CoTaskMemFree((nint)text); }
     }
 
-    private static unsafe byte[]? GetBlob(nint attributes, Guid key)
+    internal static unsafe byte[]? GetBlob(nint attributes, Guid key)
     {
         byte* data = null;
         uint size = 0;
@@ -58,13 +59,13 @@ internal sealed partial class H264Encoder
         finally { CoTaskMemFree((nint)data); }
     }
 
-    private static unsafe int SetUInt32(nint attributes, Guid key, uint value) =>
+    internal static unsafe int SetUInt32(nint attributes, Guid key, uint value) =>
         ((delegate* unmanaged[Stdcall]<nint, Guid*, uint, int>)Vtbl(attributes)[21])(attributes, &key, value);
 
     private static unsafe int SetUInt64(nint attributes, Guid key, ulong value) =>
         ((delegate* unmanaged[Stdcall]<nint, Guid*, ulong, int>)Vtbl(attributes)[22])(attributes, &key, value);
 
-    private static unsafe int SetGuid(nint attributes, Guid key, Guid value) =>
+    internal static unsafe int SetGuid(nint attributes, Guid key, Guid value) =>
         ((delegate* unmanaged[Stdcall]<nint, Guid*, Guid*, int>)Vtbl(attributes)[24])(attributes, &key, &value);
 
     // --- IMFActivate ---
@@ -101,13 +102,13 @@ internal sealed partial class H264Encoder
         return hr;
     }
 
-    private static unsafe int SetInputType(nint transform, nint mediaType) =>
+    internal static unsafe int SetInputType(nint transform, nint mediaType) =>
         ((delegate* unmanaged[Stdcall]<nint, uint, nint, uint, int>)Vtbl(transform)[15])(transform, 0, mediaType, 0);
 
-    private static unsafe int SetOutputType(nint transform, nint mediaType) =>
+    internal static unsafe int SetOutputType(nint transform, nint mediaType) =>
         ((delegate* unmanaged[Stdcall]<nint, uint, nint, uint, int>)Vtbl(transform)[16])(transform, 0, mediaType, 0);
 
-    private static unsafe int GetOutputCurrentType(nint transform, out nint mediaType)
+    internal static unsafe int GetOutputCurrentType(nint transform, out nint mediaType)
     {
         nint result = 0;
         int hr = ((delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)Vtbl(transform)[18])(transform, 0, &result);
@@ -115,10 +116,10 @@ internal sealed partial class H264Encoder
         return hr;
     }
 
-    private static unsafe int ProcessMessage(nint transform, uint message, nuint param) =>
+    internal static unsafe int ProcessMessage(nint transform, uint message, nuint param) =>
         ((delegate* unmanaged[Stdcall]<nint, uint, nuint, int>)Vtbl(transform)[23])(transform, message, param);
 
-    private static unsafe int ProcessInput(nint transform, nint sample) =>
+    internal static unsafe int ProcessInput(nint transform, nint sample) =>
         ((delegate* unmanaged[Stdcall]<nint, uint, nint, uint, int>)Vtbl(transform)[24])(transform, 0, sample, 0);
 
     private static unsafe int ProcessOutput(nint transform, MFT_OUTPUT_DATA_BUFFER* data, uint* status) =>
@@ -150,13 +151,13 @@ internal sealed partial class H264Encoder
 
     // --- IMFSample ---
 
-    private static unsafe int SetSampleTime(nint sample, long time100ns) =>
+    internal static unsafe int SetSampleTime(nint sample, long time100ns) =>
         ((delegate* unmanaged[Stdcall]<nint, long, int>)Vtbl(sample)[36])(sample, time100ns);
 
-    private static unsafe int SetSampleDuration(nint sample, long duration100ns) =>
+    internal static unsafe int SetSampleDuration(nint sample, long duration100ns) =>
         ((delegate* unmanaged[Stdcall]<nint, long, int>)Vtbl(sample)[38])(sample, duration100ns);
 
-    private static unsafe int ConvertToContiguousBuffer(nint sample, out nint buffer)
+    internal static unsafe int ConvertToContiguousBuffer(nint sample, out nint buffer)
     {
         nint result = 0;
         int hr = ((delegate* unmanaged[Stdcall]<nint, nint*, int>)Vtbl(sample)[41])(sample, &result);
@@ -164,12 +165,12 @@ internal sealed partial class H264Encoder
         return hr;
     }
 
-    private static unsafe int AddBuffer(nint sample, nint buffer) =>
+    internal static unsafe int AddBuffer(nint sample, nint buffer) =>
         ((delegate* unmanaged[Stdcall]<nint, nint, int>)Vtbl(sample)[42])(sample, buffer);
 
     // --- IMFMediaBuffer ---
 
-    private static unsafe int Lock(nint buffer, out byte* data, out uint maxLength, out uint currentLength)
+    internal static unsafe int Lock(nint buffer, out byte* data, out uint maxLength, out uint currentLength)
     {
         byte* locked = null;
         uint max = 0, current = 0;
@@ -180,10 +181,10 @@ internal sealed partial class H264Encoder
         return hr;
     }
 
-    private static unsafe int Unlock(nint buffer) =>
+    internal static unsafe int Unlock(nint buffer) =>
         ((delegate* unmanaged[Stdcall]<nint, int>)Vtbl(buffer)[4])(buffer);
 
-    private static unsafe int SetCurrentLength(nint buffer, uint length) =>
+    internal static unsafe int SetCurrentLength(nint buffer, uint length) =>
         ((delegate* unmanaged[Stdcall]<nint, uint, int>)Vtbl(buffer)[6])(buffer, length);
 
     // --- ICodecAPI ---
