@@ -78,6 +78,7 @@ internal static class Program
     private static int RunAgent(ConfigStore store, CommandLineOptions options)
     {
         Log.OpenFile(store.DataDir);
+        var app = StartUi();
         var single = SingleInstance.TryAcquire(store.DataDir, out var otherSession);
         if (single is null)
         {
@@ -86,7 +87,6 @@ internal static class Program
             return 0;
         }
 
-        var app = StartUi();
         if (options.StarterEvent is { } starter)
             StarterHandshake.Arm(starter);
         AgentHost? host = null;
@@ -152,7 +152,7 @@ internal static class Program
 
     private static int SetPassword(ConfigStore store, AgentConfig config, bool serviceInstalled)
     {
-        if (Console.IsInputRedirected)
+        if (ConsoleOutput.Available)
         {
             if (!Security.PasswordSetup.Run(config)) return 1;
         }

@@ -61,6 +61,7 @@ public class LinkAdapterTests
         Assert.NotNull(change);
         Assert.False(change.Slower);
         Assert.Equal(0, change.Level);
+        Assert.InRange(change.MedianMs, 1, LinkAdapter.FastMs);   // 0 stünde für „Anpassung aus“
         Assert.Equal((100, 80, 30), adapter.Apply(100, 80, 30));
     }
 

@@ -150,5 +150,11 @@ public sealed class SecurityTests : IDisposable
         Assert.NotEqual(created.Certificate.Thumbprint, renewed.Certificate.Thumbprint);
         Assert.NotEqual(created.CaFingerprint, renewed.CaFingerprint);
         Assert.Equal(renewed.CaFingerprint, CertificateManager.LoadOrCreate(_dir, regenerate: false).CaFingerprint);
+
+        // Ein Name mit Umlaut bleibt abgedeckt; eine neue Adresse verlangt ein neues Zertifikat.
+        using var ca = CertificateManager.CreateCa("Büro-PC");
+        using var server = CertificateManager.CreateServer(ca, "Büro-PC", ["10.0.0.5"]);
+        Assert.True(CertificateManager.Covers(server, ca, "Büro-PC", ["10.0.0.5"]));
+        Assert.False(CertificateManager.Covers(server, ca, "Büro-PC", ["10.0.0.6"]));
     }
 }

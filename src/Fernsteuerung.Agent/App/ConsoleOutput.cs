@@ -10,15 +10,27 @@ internal static class ConsoleOutput
 {
     private const int AttachParentProcess = -1;
 
+    private const int StdOutputHandle = -11;
+    private const uint FileTypeDisk = 1, FileTypePipe = 3;
+
     [DllImport("kernel32.dll")]
     private static extern bool AttachConsole(int processId);
 
+    [DllImport("kernel32.dll")]
+    private static extern IntPtr GetStdHandle(int handle);
+
+    [DllImport("kernel32.dll")]
+    private static extern uint GetFileType(IntPtr file);
+
     private static readonly Lock Sync = new();
 
+    // Windows: .NET nennt auch die leeren Standard-Handles eines Fenster-Programms „umgeleitet“ –
+    // nur eine Datei oder Pipe ist es wirklich; sonst die Konsole, aus der gestartet wurde.
     private static readonly Lazy<bool> Attached = new(() =>
     {
-        if (Console.IsOutputRedirected) return true;
-        return OperatingSystem.IsWindows() && AttachConsole(AttachParentProcess);
+        if (!OperatingSystem.IsWindows()) return Console.IsOutputRedirected;
+        return GetFileType(GetStdHandle(StdOutputHandle)) is FileTypeDisk or FileTypePipe
+            || AttachConsole(AttachParentProcess);
     });
 
     /// <summary>Gibt es eine Konsole (oder eine umgeleitete Ausgabe), auf die geschrieben werden kann?</summary>

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -86,7 +87,7 @@ internal static class CertificateManager
     private static string Fingerprint(X509Certificate2 cert) =>
         string.Join(':', SHA256.HashData(cert.RawData).Select(b => b.ToString("X2")));
 
-    private static X509Certificate2 CreateCa(string host)
+    internal static X509Certificate2 CreateCa(string host)
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var request = new CertificateRequest($"CN=Welrovan CA ({host}), O=Welrovan", key, HashAlgorithmName.SHA256);
@@ -98,7 +99,7 @@ internal static class CertificateManager
         return request.CreateSelfSigned(now.AddDays(-1), now.AddYears(10));
     }
 
-    private static X509Certificate2 CreateServer(X509Certificate2 ca, string host, IReadOnlyList<string> addresses)
+    internal static X509Certificate2 CreateServer(X509Certificate2 ca, string host, IReadOnlyList<string> addresses)
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var request = new CertificateRequest($"CN={host}", key, HashAlgorithmName.SHA256);
@@ -158,7 +159,7 @@ internal static class CertificateManager
         return (ca, server);
     }
 
-    private static bool Covers(X509Certificate2 server, X509Certificate2 ca, string host, IReadOnlyList<string> addresses)
+    internal static bool Covers(X509Certificate2 server, X509Certificate2 ca, string host, IReadOnlyList<string> addresses)
     {
         if (!server.IssuerName.RawData.AsSpan().SequenceEqual(ca.SubjectName.RawData))
             return false;
@@ -167,6 +168,7 @@ internal static class CertificateManager
             return false;
         var dns = names.EnumerateDnsNames().ToHashSet(StringComparer.OrdinalIgnoreCase);
         var ips = names.EnumerateIPAddresses().Select(a => a.ToString()).ToHashSet();
-        return dns.Contains(host) && dns.Contains("localhost") && ips.Contains("127.0.0.1") && addresses.All(ips.Contains);
+        // Der Name steht im Zertifikat in der IDN-Form („Büro-PC“ → „xn--bro-pc-3ya“).
+        return dns.Contains(new IdnMapping().GetAscii(host)) && dns.Contains("localhost") && ips.Contains("127.0.0.1") && addresses.All(ips.Contains);
     }
 }

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Text;
+using Fernsteuerung.Agent.Native;
 using Microsoft.Win32.SafeHandles;
 
 namespace Fernsteuerung.Agent.Service;
@@ -20,7 +21,7 @@ internal static class SessionLauncher
         var environment = IntPtr.Zero;
         try
         {
-            if (!OpenProcessToken(GetCurrentProcess(), TOKEN_DUPLICATE | TOKEN_QUERY, out own))
+            if (!Win32.OpenProcessToken(GetCurrentProcess(), TOKEN_DUPLICATE | TOKEN_QUERY, out own))
                 throw Failure("OpenProcessToken");
             if (!DuplicateTokenEx(own, MAXIMUM_ALLOWED, IntPtr.Zero, SecurityImpersonation, TokenPrimary, out primary))
                 throw Failure("DuplicateTokenEx");
@@ -39,14 +40,14 @@ internal static class SessionLauncher
             if (!CreateProcessAsUser(primary, exePath, commandLine, IntPtr.Zero, IntPtr.Zero, false,
                     CREATE_UNICODE_ENVIRONMENT, environment, Path.GetDirectoryName(exePath), ref startup, out var process))
                 throw Failure("CreateProcessAsUser");
-            CloseHandle(process.hThread);
+            Win32.CloseHandle(process.hThread);
             return new SafeProcessHandle(process.hProcess, ownsHandle: true);
         }
         finally
         {
             if (environment != IntPtr.Zero) DestroyEnvironmentBlock(environment);
-            if (primary != IntPtr.Zero) CloseHandle(primary);
-            if (own != IntPtr.Zero) CloseHandle(own);
+            if (primary != IntPtr.Zero) Win32.CloseHandle(primary);
+            if (own != IntPtr.Zero) Win32.CloseHandle(own);
         }
     }
 
@@ -85,12 +86,6 @@ internal static class SessionLauncher
 
     [DllImport("kernel32.dll")]
     private static extern IntPtr GetCurrentProcess();
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool CloseHandle(IntPtr handle);
-
-    [DllImport("advapi32.dll", SetLastError = true)]
-    private static extern bool OpenProcessToken(IntPtr process, uint access, out IntPtr token);
 
     [DllImport("advapi32.dll", SetLastError = true)]
     private static extern bool DuplicateTokenEx(IntPtr token, uint access, IntPtr attributes,

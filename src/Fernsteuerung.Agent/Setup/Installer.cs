@@ -174,7 +174,7 @@ internal static class Installer
             using (process)
             {
                 if (process.Id == Environment.ProcessId
-                    || ImagePath(process.Id) is not { } path || !exePaths.Any(exe => InstallInfo.SamePath(exe, path)))
+                    || ControlPipe.ImagePath((uint)process.Id) is not { } path || !exePaths.Any(exe => InstallInfo.SamePath(exe, path)))
                     continue;
                 var left = deadline - DateTime.UtcNow;
                 if (!process.WaitForExit(left > TimeSpan.Zero ? left : TimeSpan.Zero))
@@ -363,25 +363,5 @@ internal static class Installer
         }
         finally { File.Delete(file); }
         return service ? "Symbol bei jeder Anmeldung" : "Fernsteuerung bei jeder Anmeldung";
-    }
-
-    private const uint ProcessQueryLimitedInformation = 0x1000;
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool QueryFullProcessImageNameW(nint process, int flags, char[] name, ref int size);
-
-    /// <summary>Der Programmpfad eines Prozesses (auch von SYSTEM-Prozessen); null ohne Zugriff.</summary>
-    private static string? ImagePath(int processId)
-    {
-        var handle = Win32.OpenProcess(ProcessQueryLimitedInformation, false, (uint)processId);
-        if (handle == 0)
-            return null;
-        try
-        {
-            var buffer = new char[1024];
-            var size = buffer.Length;
-            return QueryFullProcessImageNameW(handle, 0, buffer, ref size) ? new string(buffer, 0, size) : null;
-        }
-        finally { Win32.CloseHandle(handle); }
     }
 }

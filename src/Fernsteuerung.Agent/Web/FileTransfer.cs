@@ -6,8 +6,8 @@ using Fernsteuerung.Agent.Native;
 
 namespace Fernsteuerung.Agent.Web;
 
-/// <summary>Ein angebotener Download: <c>Url</c> holt ihn einmal ab. <c>Folder</c> = ZIP (Ordner oder mehrere
-/// Einträge), <c>Count</c> = enthaltene Dateien, <c>Size</c> = ihre Größe zusammen.</summary>
+/// <summary>Ein angebotener Download: <c>Url</c> holt ihn einmal ab. <c>Folder</c> = ein Ordner als ZIP (mehrere
+/// Einträge sind auch ein ZIP, aber kein Ordner), <c>Count</c> = enthaltene Dateien, <c>Size</c> = ihre Größe zusammen.</summary>
 internal sealed record OfferedFile(string Name, long Size, string Url, bool Folder, int Count);
 
 /// <summary>Ein geöffneter Download: eine einzelne Datei (<c>File</c>) oder ein ZIP, das <c>WriteZip</c> streamend schreibt.</summary>
@@ -193,7 +193,7 @@ internal sealed class FileTransfer(RuntimeSettings settings, SessionRegistry reg
                 var count = 0;
                 foreach (var item in ZipItems(found))
                     if (item.Full is not null) { size += item.Length; count++; }
-                files.Add(new OfferedFile(name, size, Register(name, found, zip: true), true, count));
+                files.Add(new OfferedFile(name, size, Register(name, found, zip: true), found.Count == 1, count));
             }
             if (files.Count > 0)
                 Log.Info($"{PeerNames.Describe(peer)} bekommt zum Holen angeboten: {files[0].Name} ({files[0].Count} Dateien, {Size(files[0].Size)})");

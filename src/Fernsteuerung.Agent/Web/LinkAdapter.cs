@@ -59,7 +59,7 @@ internal sealed class LinkAdapter
             if (_samples.Count < Window)
                 return null;
             _samples.Sort();
-            var median = _samples[_samples.Count / 2];
+            var median = Math.Max(1, _samples[_samples.Count / 2]);   // 0 hieße für den Aufrufer „Anpassung aus“
             _samples.Clear();
             if (median > SlowMs && _level < Stages.Length - 1)
                 return Step(+1, median);

@@ -158,11 +158,13 @@ function connect() {
     if (typeof e.data === 'string') onJson(JSON.parse(e.data));
     else onBinary(e.data);
   };
-  sock.onclose = () => {
+  sock.onclose = e => {
     if (ws !== sock) return;
     ws = null;
     stopMedia();
     if (noReconnect) return;
+    // 1000: der PC hat getrennt (Symbol im Infobereich, Leerlauf) – bleibt so; 1001 (Umzug) und Abbrüche: neu verbinden.
+    if (e.code === 1000) { setOverlay('Der PC hat die Verbindung beendet.', true); return; }
     setOverlay('Verbindung getrennt – neuer Versuch …', false);
     reconnectTimer = setTimeout(afterClose, 2000);
   };
@@ -281,7 +283,7 @@ function onHello(m) {
   sel.replaceChildren(...m.monitors.map((mon, i) => {
     const o = document.createElement('option');
     o.value = i;
-    o.textContent = mon.name + ' (' + mon.width + '×' + mon.height + ')' + (mon.primary ? ' – Hauptbildschirm' : '');
+    o.textContent = mon.name + ' (' + mon.width + '×' + mon.height + ')';
     return o;
   }));
   sel.value = m.mon;
@@ -314,7 +316,7 @@ function onHello(m) {
 }
 
 function updateText(u) {
-  return u.ok ? 'Update auf Version ' + u.to + ' installiert.' : 'Update auf ' + (u.to || '?') + ' fehlgeschlagen: ' + (u.note || '');
+  return u.ok ? 'Update auf Version ' + u.to + (u.note ? ': ' + u.note : ' installiert.') : 'Update auf ' + (u.to || '?') + ' fehlgeschlagen: ' + (u.note || '');
 }
 
 function setViewOnly(on) {
@@ -443,12 +445,12 @@ function onVideo(buf) {
 
 function drawVideo(frame) {
   const s = vpending.get(frame.timestamp) || [frame.displayWidth, frame.displayHeight];
-  vpending.delete(frame.timestamp);
+  const pending = vpending.delete(frame.timestamp); // nach einer Sekunde schon quittiert: nicht noch einmal
   fit(s[0], s[1]);
   ctx2d.drawImage(frame, 0, 0, s[0], s[1]);
   frame.close();
   vgood = true;
-  send({ t: 'ack' });
+  if (pending) send({ t: 'ack' });
 }
 
 function videoFailed() {
