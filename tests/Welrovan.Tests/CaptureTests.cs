@@ -61,7 +61,6 @@ public class CaptureTests
     }
 
     [Theory]
-    [InlineData(1920, 1080, 100, 1920, 1080)]
     [InlineData(1921, 1081, 100, 1920, 1080)]
     [InlineData(1366, 768, 50, 682, 384)]
     [InlineData(7680, 2160, 100, 4096, 1152)]

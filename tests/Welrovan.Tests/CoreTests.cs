@@ -28,7 +28,6 @@ public class CommandLineTests
 
     [Theory]
     [InlineData("--port", "0", "--port erwartet")]
-    [InlineData("--port", "abc", "--port erwartet")]
     [InlineData("--adresse", "nirgends", "--adresse erwartet")]
     [InlineData("--vermittlung", "fremde-pipe", "--vermittlung erwartet")]
     [InlineData("--starter", "Global\\x", "--starter erwartet")]

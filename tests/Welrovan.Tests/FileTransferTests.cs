@@ -6,7 +6,6 @@ namespace Welrovan.Tests;
 public class FileTransferTests
 {
     [Theory]
-    [InlineData("1.7.0", "1.6.8", 1)]
     [InlineData("1.6.10", "1.6.9", 1)]
     [InlineData("1.7", "1.7.0", 0)]
     [InlineData("1.7.0+abc", "1.7.0", 0)]

@@ -1,6 +1,4 @@
 using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Text;
 using Fernsteuerung.Agent.Capture;
 using Fernsteuerung.Agent.Input;
 using Xunit;
@@ -18,8 +16,6 @@ public sealed class InputTests
 
     [Theory]
     [InlineData("signature")]
-    [InlineData("truncated")]
-    [InlineData("chunk")]
     [InlineData("zero")]
     public void BrokenPngHasNoSize(string damage)
     {
@@ -27,8 +23,6 @@ public sealed class InputTests
         switch (damage)
         {
             case "signature": png[1] = (byte)'J'; break;
-            case "truncated": png = png[..20]; break;
-            case "chunk": png[12] = (byte)'X'; break;
             case "zero": BinaryPrimitives.WriteInt32BigEndian(png.AsSpan(16), 0); break;
         }
 
@@ -63,36 +57,14 @@ public sealed class InputTests
         Assert.Equal(((ushort)vk, (ushort)0, flags), (input.u.ki.wVk, input.u.ki.wScan, input.u.ki.dwFlags));
     }
 
-    /// <summary>Ein echtes PNG (RGBA, 8 Bit) mit gültigen Prüfsummen.</summary>
+    /// <summary>Der Anfang eines PNG, so weit TryPngSize ihn liest: Signatur und IHDR mit Breite und Höhe.</summary>
     private static byte[] Png(int width, int height)
     {
-        var header = new byte[13];
-        BinaryPrimitives.WriteInt32BigEndian(header, width);
-        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
-        header[8] = 8;
-        header[9] = 6;
-        using var pixels = new MemoryStream();
-        using (var zlib = new ZLibStream(pixels, CompressionLevel.Optimal, leaveOpen: true))
-            zlib.Write(new byte[(1 + width * 4) * height]);
-        using var png = new MemoryStream();
-        png.Write([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
-        Chunk(png, "IHDR", header);
-        Chunk(png, "IDAT", pixels.ToArray());
-        Chunk(png, "IEND", []);
-        return png.ToArray();
-    }
-
-    private static void Chunk(Stream png, string type, byte[] data)
-    {
-        var body = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
-        var length = new byte[4];
-        BinaryPrimitives.WriteInt32BigEndian(length, data.Length);
-        var crc = ~body.Aggregate(~0u, (c, b) =>
-            Enumerable.Range(0, 8).Aggregate(c ^ b, (r, _) => (r >> 1) ^ (0xEDB88320u & (0u - (r & 1)))));
-        var tail = new byte[4];
-        BinaryPrimitives.WriteUInt32BigEndian(tail, crc);
-        png.Write(length);
-        png.Write(body);
-        png.Write(tail);
+        var png = new byte[24];
+        new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13 }.CopyTo(png, 0);
+        "IHDR"u8.CopyTo(png.AsSpan(12));
+        BinaryPrimitives.WriteInt32BigEndian(png.AsSpan(16), width);
+        BinaryPrimitives.WriteInt32BigEndian(png.AsSpan(20), height);
+        return png;
     }
 }

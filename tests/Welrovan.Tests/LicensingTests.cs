@@ -1,5 +1,4 @@
-using System.Security.Cryptography;
-using System.Text;
+using Fernsteuerung.Agent.App;
 using Fernsteuerung.Agent.Licensing;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -14,15 +13,18 @@ public sealed class LicensingTests : IDisposable
 
     public void Dispose() => _dir.Delete(recursive: true);
 
-    /// <summary>A token with a valid form, signed by a key that is not the built-in one.</summary>
-    private static string ForeignToken()
+    /// <summary>A token for this PC, signed by LicenseTool with a new key pair that is not the publisher's.</summary>
+    private string ForeignToken()
     {
-        using var ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var payload = LicenseToken.Payload(product: "pro", key: LicenseKey.Normalize(LicenseKey.Create())!,
-            machine: LicenseService.Machine, holder: "Test", seats: 3, site: false, issued: DateTimeOffset.Now,
-            expires: null, machineHost: "");
-        return LicenseToken.Build(payload,
-            ecdsa.SignData(payload, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence));
+        var keys = Path.Combine(_dir.FullName, "herausgeber");
+        var output = ConsoleOutput.Capture(() =>
+        {
+            LicenseTool.Run(["--lizenz", "paar", keys]);
+            LicenseTool.Run(["--lizenz", "unterschreiben", Path.Combine(keys, "welrovan-lizenz-privat.pem"),
+                LicenseKey.Create(), LicenseService.Machine, "--inhaber", "Test"]);
+        });
+        Assert.Contains("die eigene Prüfung schlägt fehl", output);
+        return output.Split('\n').Single(line => line.StartsWith("WELROVAN1.")).Trim();
     }
 
     [Fact]
@@ -69,7 +71,7 @@ public sealed class LicensingTests : IDisposable
     [Fact]
     public void RefusedApplyKeepsStandard()
     {
-        var service = new LicenseService(_dir.FullName, server: "http://127.0.0.1:9");
+        var service = new LicenseService(_dir.FullName);
         Assert.Contains("Unterschrift", service.Apply(ForeignToken()));
         Assert.Equal(LicenseState.Standard, service.State);
         Assert.False(File.Exists(Path.Combine(_dir.FullName, LicenseService.FileName)));
@@ -97,11 +99,12 @@ public sealed class LicensingTests : IDisposable
     [InlineData(true, "Unterschrift")]
     public async Task ActivationAgainstServerStaysStandard(bool serverSendsToken, string expected)
     {
+        var token = ForeignToken();
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         await using var server = builder.Build();
         server.MapPost("/api/aktivieren.php", () => serverSendsToken
-            ? Results.Json(new { license = ForeignToken() })
+            ? Results.Json(new { license = token })
             : Results.Json(new { error = "Dieser Konto-Server stellt keine Freischaltungen aus." }, statusCode: 403));
         await server.StartAsync();
 

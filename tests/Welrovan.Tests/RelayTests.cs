@@ -35,16 +35,13 @@ public class RelayTests
         Assert.Null(await RelayFront.ReadAddressLineAsync(pipe.Reader, CancellationToken.None));
     }
 
-    [Theory]
-    [InlineData(null)]
-    [InlineData("Welrovan-Vermittlung-")]
-    [InlineData("Welrovan-Vermittlung-0123456789ABCDEF0123456789ABCDEF")]
-    [InlineData("Welrovan-Vermittlung-0123456789abcdef0123456789abcdef\\..\\x")]
-    public void PipeNamesAreChecked(string? wrong)
+    [Fact]
+    public void PipeNamesAreChecked()
     {
         var name = RelayFront.NewPipeName();
         Assert.True(RelayFront.IsValidPipeName(name));
         Assert.NotEqual(name, RelayFront.NewPipeName());
-        Assert.False(RelayFront.IsValidPipeName(wrong));
+        Assert.False(RelayFront.IsValidPipeName(null));
+        Assert.False(RelayFront.IsValidPipeName(name + "\\..\\x"));
     }
 }

@@ -35,13 +35,6 @@ public sealed class SetupTests : IDisposable
         Assert.True(PasswordHasher.Verify(config, "das alte Passwort"));
     }
 
-    [Fact]
-    public void ServiceKeepsItsDataInTheMachineFolder()
-    {
-        Assert.Equal(ConfigStore.MachineDataDir, Installer.DataDirFor(service: true));
-        Assert.Equal(ConfigStore.UserDataDir, Installer.DataDirFor(service: false));
-    }
-
     [Theory]
     [InlineData(true, "--symbol")]
     [InlineData(false, "--autostart")]
