@@ -12,6 +12,8 @@ internal static class Program
     [STAThread]
     private static int Main(string[] args)
     {
+        // Vor allem anderen an die Konsole hängen, aus der gestartet wurde: auch die Werkzeuge unten schreiben dorthin.
+        _ = ConsoleOutput.Available;
         if (args.Length > 0 && args[0].Equals(LicenseTool.Argument, StringComparison.OrdinalIgnoreCase))
             return LicenseTool.Run(args);
         // Interne Prüfläufe, nicht in der Hilfe.
