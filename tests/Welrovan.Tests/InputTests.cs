@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using Fernsteuerung.Agent.Capture;
 using Fernsteuerung.Agent.Input;
+using Fernsteuerung.Agent.Native;
 using Xunit;
 
 namespace Welrovan.Tests;
@@ -28,6 +29,14 @@ public sealed class InputTests
 
         Assert.False(ClipboardService.TryPngSize(png, out var width, out var height));
         Assert.Equal((0, 0), (width, height));
+    }
+
+    [Fact]
+    public void ExplorerSelectionWhoseItemListRunsPastTheBlockGivesNoPaths()
+    {
+        // cidl 1, Ordner-Liste bei 12 (sofort beendet), Datei-Liste bei 14 ohne Ende im Block
+        byte[] cida = [1, 0, 0, 0, 12, 0, 0, 0, 14, 0, 0, 0, 0, 0, 4, 0, 65, 66, 4, 0];
+        Assert.Empty(ShellIdList.ToPaths(cida));
     }
 
     [Fact]

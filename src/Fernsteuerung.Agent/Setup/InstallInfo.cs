@@ -24,8 +24,8 @@ internal static class InstallInfo
         {
             try
             {
-                if (OperatingSystem.IsWindows()
-                    && Registry.LocalMachine.OpenSubKey(RegistryKey)?.GetValue("InstallDir") is string dir && dir.Length > 0)
+                using var key = OperatingSystem.IsWindows() ? Registry.LocalMachine.OpenSubKey(RegistryKey) : null;
+                if (key?.GetValue("InstallDir") is string dir && dir.Length > 0)
                     return dir;
             }
             catch (Exception) { }

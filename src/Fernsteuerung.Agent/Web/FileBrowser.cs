@@ -125,10 +125,10 @@ internal sealed class FileBrowser(RuntimeSettings settings, SessionRegistry regi
             var source = Full(path!);
             var safe = FileTransfer.SafeFileName(newName);
             var target = Path.Combine(folder, safe);
-            if (string.Equals(source, target, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(source, target, StringComparison.Ordinal))
                 return null; // nichts geändert
-            // Es wird auch nichts überschrieben, was es schon gibt
-            if (File.Exists(target) || Directory.Exists(target))
+            // Es wird auch nichts überschrieben, was es schon gibt (außer dem Eintrag selbst in anderer Schreibung)
+            if (!string.Equals(source, target, StringComparison.OrdinalIgnoreCase) && (File.Exists(target) || Directory.Exists(target)))
                 throw new IOException($"In diesem Ordner gibt es „{safe}“ schon.");
             if (Directory.Exists(source))
                 Directory.Move(source, target);

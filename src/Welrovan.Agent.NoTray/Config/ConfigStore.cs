@@ -109,11 +109,12 @@ internal sealed class ConfigStore
                 f.Delete();
         }
 
-        // Subdirectories are removed, except the Laufzeit directory (unless it is a reparse point).
+        // Subdirectories are removed, except the Laufzeit directory (unless it is a reparse point
+        // or has an untrusted owner).
         foreach (var d in dir.EnumerateDirectories())
         {
             if (d.Name.Equals("Laufzeit", StringComparison.OrdinalIgnoreCase)
-                && !d.Attributes.HasFlag(FileAttributes.ReparsePoint))
+                && !d.Attributes.HasFlag(FileAttributes.ReparsePoint) && Trusted(d.GetAccessControl()))
                 continue;
             try { d.Delete(recursive: true); }
             catch (IOException) { }

@@ -38,7 +38,7 @@ internal sealed class ControlServer : IDisposable
 
         while (!ct.IsCancellationRequested)
         {
-            NamedPipeServerStream pipe;
+            NamedPipeServerStream? pipe = null;
             try
             {
                 pipe = CreatePipe(firstInstance);
@@ -47,6 +47,7 @@ internal sealed class ControlServer : IDisposable
             }
             catch (Exception ex) when (!ct.IsCancellationRequested)
             {
+                pipe?.Dispose();
                 Log.Warn("Lokaler Kontrollkanal: " + ex.Message);
                 await Task.Delay(TimeSpan.FromSeconds(2), ct);
                 continue;
@@ -75,7 +76,8 @@ internal sealed class ControlServer : IDisposable
             | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadPermissions
             | PipeAccessRights.Synchronize, AccessControlType.Allow));
 
-        var userSid = WindowsIdentity.GetCurrent().User!;
+        using var current = WindowsIdentity.GetCurrent();
+        var userSid = current.User!;
         security.AddAccessRule(new PipeAccessRule(userSid,
             PipeAccessRights.FullControl, AccessControlType.Allow));
 
@@ -103,8 +105,9 @@ internal sealed class ControlServer : IDisposable
             try
             {
                 using var identity = new WindowsIdentity(token);
+                using var current = WindowsIdentity.GetCurrent();
                 var admin = new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
-                var sameUser = identity.User is { } sid && sid == WindowsIdentity.GetCurrent().User;
+                var sameUser = identity.User is { } sid && sid == current.User;
                 return (admin || sameUser, identity.Name);
             }
             finally

@@ -91,6 +91,17 @@ static class InputDesktop
         return true;
     }
 
+    /// <summary>
+    /// Der von <see cref="Follow"/> geöffnete Griff des aufrufenden Threads (oder 0). Solange der Thread darauf
+    /// liegt, schlägt CloseDesktop fehl – geschlossen wird er nach dem Ende des Threads mit <see cref="Close"/>.
+    /// </summary>
+    public static nint OwnedHandle => _ownedHandle;
+
+    public static void Close(nint desktop)
+    {
+        if (desktop != nint.Zero) CloseDesktop(desktop);
+    }
+
     private static string? NameOf(nint desktop)
     {
         if (desktop == nint.Zero) return null;
@@ -126,6 +137,7 @@ sealed class DesktopWorker : IDisposable
     private readonly BlockingCollection<Action> _queue = new();
     private volatile string _desktop = "?";
     private int _generation;
+    private nint _ownedDesktop;
 
     public DesktopWorker(string name)
     {
@@ -172,6 +184,7 @@ sealed class DesktopWorker : IDisposable
             try { work(); }
             catch (Exception error) { Log.Error($"Fehler im Desktop-Thread {_thread.Name}: {error.Message}"); }
         }
+        _ownedDesktop = InputDesktop.OwnedHandle;
     }
 
     /// <summary>Einmalige Arbeit auf einem eigenen, kurzlebigen Desktop-Thread ausführen und auf das Ergebnis warten.</summary>
@@ -184,6 +197,7 @@ sealed class DesktopWorker : IDisposable
     public void Dispose()
     {
         _queue.CompleteAdding();
-        if (!ReferenceEquals(Thread.CurrentThread, _thread)) _thread.Join(3000);
+        if (!ReferenceEquals(Thread.CurrentThread, _thread) && _thread.Join(3000))
+            InputDesktop.Close(Interlocked.Exchange(ref _ownedDesktop, nint.Zero));
     }
 }

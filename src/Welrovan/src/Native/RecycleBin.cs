@@ -53,10 +53,10 @@ static class RecycleBin
         if (result == 0) return operation.fAnyOperationsAborted != 0 ? "abgebrochen" : null;
         return result switch
         {
-            124 => "Pfad zu lang oder ungültig",
+            121 or 124 => "Pfad zu lang oder ungültig",
             117 => "abgebrochen",
-            120 or 121 => "keine Berechtigung",
-            122 or 123 => "nicht mehr vorhanden",
+            5 or 120 => "keine Berechtigung",
+            2 or 3 => "nicht mehr vorhanden",
             0x10000 => "nicht möglich (Windows meldet einen allgemeinen Fehler)",
             var code => $"Windows meldet Fehler {code}",
         };

@@ -9,7 +9,7 @@ namespace Fernsteuerung.Agent.Native;
 ///   UINT cidl; UINT aoffset[cidl + 1];   // aoffset[0] = Ordner-PIDL, die übrigen relativ dazu
 ///
 /// Die Daten stammen aus einem fremden Prozess und sind nicht vertrauenswürdig – <see cref="ToPaths"/>
-/// prüft Anzahl und Offsets und wirft nie.
+/// prüft Anzahl, Offsets und das Ende jeder ID-Liste und wirft nie.
 /// </summary>
 static class ShellIdList
 {
@@ -25,7 +25,7 @@ static class ShellIdList
     public static unsafe string[] ToPaths(byte[] cida)
     {
         var paths = new List<string>();
-        // size>=8, count>0, count<=10000, Offsets innerhalb des Blocks
+        // size>=8, count>0, count<=10000, Offsets innerhalb des Blocks, jede ID-Liste im Block beendet
         if (cida.Length < 8) return [];
         fixed (byte* blob = cida)
         {
@@ -33,7 +33,7 @@ static class ShellIdList
             if (count == 0 || count > 10000 || (count + 2) * 4 > cida.Length) return [];
             var offsets = (uint*)(blob + 4);
             for (uint i = 0; i <= count; i++)
-                if (offsets[i] >= cida.Length) return [];
+                if (offsets[i] >= cida.Length || !Terminated(cida, offsets[i])) return [];
             var parent = (nint)blob + (nint)offsets[0];
             var buffer = new char[32768];
             for (uint i = 1; i <= count; i++)
@@ -50,5 +50,13 @@ static class ShellIdList
             }
         }
         return paths.ToArray();
+    }
+
+    // SHITEMID: USHORT cb (zählt sich mit), dann die Daten; cb == 0 beendet die Liste.
+    private static bool Terminated(byte[] cida, long at)
+    {
+        for (; at + 2 <= cida.Length; at += BitConverter.ToUInt16(cida, (int)at))
+            if (BitConverter.ToUInt16(cida, (int)at) == 0) return true;
+        return false;
     }
 }

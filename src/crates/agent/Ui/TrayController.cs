@@ -305,11 +305,6 @@ internal sealed class TrayController : IDisposable
     /// </summary>
     public void RestartElevated()
     {
-        // Die Freigabe loslassen, bevor der Nachfolger starten will.
-        foreach (var wait in _waits) wait.Unregister(null);
-        _waits.Clear();
-        _instance.Release();
-
         // Der regulär eingerichtete Plan, sonst ein UAC-Neustart.
         var started = InstallInfo.IsRunningFromInstallation() && InstallInfo.TaskExists() && InstallInfo.StartTask();
         if (!started)
@@ -327,6 +322,10 @@ internal sealed class TrayController : IDisposable
         }
         if (started)
         {
+            // Die Freigabe loslassen, bevor der Nachfolger sie nehmen will.
+            foreach (var wait in _waits) wait.Unregister(null);
+            _waits.Clear();
+            _instance.Release();
             Exit();
             return;
         }
