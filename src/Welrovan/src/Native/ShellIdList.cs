@@ -55,8 +55,12 @@ static class ShellIdList
     // SHITEMID: USHORT cb (zählt sich mit), dann die Daten; cb == 0 beendet die Liste.
     private static bool Terminated(byte[] cida, long at)
     {
-        for (; at + 2 <= cida.Length; at += BitConverter.ToUInt16(cida, (int)at))
-            if (BitConverter.ToUInt16(cida, (int)at) == 0) return true;
+        while (at + 2 <= cida.Length)
+        {
+            var cb = BitConverter.ToUInt16(cida, (int)at);
+            if (cb == 0) return true;
+            at += cb;
+        }
         return false;
     }
 }
