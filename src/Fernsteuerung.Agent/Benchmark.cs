@@ -127,11 +127,11 @@ internal static class Benchmark
         }
         catch (Exception ex) { Row("H.264: Umrechnung BGRA → NV12", 0, "Fehler: " + ex.Message); return; }
 
-        foreach (var (preferHardware, allowReuse, label) in VideoStream.Strategies)
+        foreach (var (preferHardware, constantQuality, label) in VideoStream.Strategies)
         {
             string name = "H.264 " + label;
             H264Encoder? encoder;
-            try { encoder = H264Encoder.Create(w, h, 30, 85, preferHardware, allowReuse); }
+            try { encoder = H264Encoder.Create(w, h, 30, 85, preferHardware, constantQuality); }
             catch (Exception ex) { Row(name, 0, "nicht verfügbar: " + ex.Message); continue; }
             using (encoder)
             {
@@ -162,9 +162,9 @@ internal static class Benchmark
 
                         Produce(true);   // das erste Bild ist immer ein Schlüsselbild
                         frames = 0; bytes = 0;
-                        var sw2 = Stopwatch.StartNew();
+                        var stopwatch = Stopwatch.StartNew();
                         for (int i = 0; i < 30; i++) Produce(false);
-                        double ms = sw2.Elapsed.TotalMilliseconds / 30;
+                        double ms = stopwatch.Elapsed.TotalMilliseconds / 30;
                         string quality = encoder.ConstantQuality ? "konstante Qualität" : "Bitrate";
                         Row(name, ms, $"{encoder.Name}, {quality}, Ø {(frames > 0 ? bytes / frames / 1024 : 0)} KB/Bild, " +
                                       $"Schlüsselbild {keyBytes / 1024} KB" +

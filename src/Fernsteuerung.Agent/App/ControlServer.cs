@@ -251,8 +251,8 @@ internal sealed class ControlServer : IDisposable
             if (root.ValueKind != JsonValueKind.Object) return null;
             if (root.TryGetProperty("id", out var idProp) && idProp.ValueKind == JsonValueKind.Number)
                 id = idProp.GetInt32();
-            var op = root.TryGetProperty("op", out var opp) && opp.ValueKind == JsonValueKind.String
-                ? opp.GetString()
+            var op = root.TryGetProperty("op", out var opProp) && opProp.ValueKind == JsonValueKind.String
+                ? opProp.GetString()
                 : null;
 
             object? result = null;

@@ -16,7 +16,7 @@ internal static class SessionAgent
             ConfigStore.EnsureMachineDataDir();   // als System zuerst die Computer-Einstellungen
         var store = new ConfigStore(options.DataDir ?? ConfigStore.MachineDataDir);
         Log.OpenFile(store.DataDir, "agent.log");
-        var single = SingleInstance.TryAcquire(store.DataDir, out var otherSession, forService: asSystem);
+        var single = SingleInstance.TryAcquire(store.DataDir, out _, forService: asSystem);
         try
         {
             if (single is null)
@@ -35,7 +35,7 @@ internal static class SessionAgent
             {
                 Log.Error(ex is IOException or UnauthorizedAccessException
                     ? "Einstellungen/Zertifikat nicht lesbar: " + ex.Message
-                    : AgentHost.DescribeStartError(ex, host?.Port ?? 47443));
+                    : AgentHost.DescribeStartError(ex, host?.Port ?? AgentConfig.DefaultPort));
                 return 1;
             }
             using (var control = new ControlServer(host))

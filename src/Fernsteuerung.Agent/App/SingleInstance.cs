@@ -32,7 +32,7 @@ internal sealed class SingleInstance : IInstanceSignals, IDisposable
         bool forService = false)
     {
         var instance = NamedSignal.Create(NamedSignal.NameFor("Instanz", dataDir, global: true),
-            out var firstInstance, "D:(A;;0x1F0003;;;WD)S:(ML;;NW;;;LW)");
+            out var firstInstance, NamedSignal.OpenSddl);
         if (!firstInstance)
         {
             instance.Dispose();
