@@ -158,8 +158,8 @@ internal sealed partial class DxgiDuplicator : IDisposable
             byte* dst = (byte*)destination;
             for (int row = 0; row < _height; row++)
             {
-                Buffer.MemoryCopy(src + (nint)(row * (long)mapped.RowPitch),
-                    dst + (nint)(row * (long)destinationStride),
+                Buffer.MemoryCopy(src + row * (long)mapped.RowPitch,
+                    dst + row * (long)destinationStride,
                     rowBytes, rowBytes);
             }
         }

@@ -46,8 +46,7 @@ internal sealed class FrameEncoder : IDisposable
             height = scaledHeight;
         }
 
-        var clamped = Math.Clamp(quality, 10, 100);
-        return EncodeFrame(source, sourceStride, width, height, clamped, forceFull);
+        return EncodeFrame(source, sourceStride, width, height, Math.Clamp(quality, 10, 100), forceFull);
     }
 
     private unsafe byte[]? EncodeFrame(uint* current, int stride, int w, int h, int quality, bool forceFull)

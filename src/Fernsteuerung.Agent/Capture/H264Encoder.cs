@@ -481,10 +481,10 @@ internal sealed partial class H264Encoder : IDisposable
     {
         for (int i = 0; i < 8; i++)
         {
-            Frame? frame = PullOutput(out bool more);
+            Frame? frame = PullOutput(out bool needMoreInput);
             if (frame is { } produced)
                 output.Add(produced);
-            if (more)
+            if (needMoreInput)
                 break;
         }
     }
@@ -624,7 +624,7 @@ internal sealed partial class H264Encoder : IDisposable
                 return null;
             try
             {
-                ReadOnlySpan<byte> span = new((void*)data, (int)length);
+                ReadOnlySpan<byte> span = new(data, (int)length);
                 (bool keyFrame, bool parameters) = H264Bitstream.Scan(span);
 
                 if (keyFrame && !parameters && _sequenceHeader is { } header)

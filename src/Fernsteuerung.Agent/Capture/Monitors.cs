@@ -17,7 +17,7 @@ internal static class Monitors
             {
                 // rcMonitor ist die ganze Fläche des Bildschirms, nicht nur der
                 // Arbeitsbereich ohne Taskleiste.
-                found.Add((info.rcMonitor, (info.dwFlags & 1) != 0, (info.szDevice as string) ?? ""));
+                found.Add((info.rcMonitor, (info.dwFlags & 1) != 0, info.szDevice ?? ""));
             }
             return true;
         }, IntPtr.Zero);

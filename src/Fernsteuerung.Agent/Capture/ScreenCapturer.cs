@@ -209,7 +209,7 @@ internal sealed class ScreenCapturer : IDisposable
         {
             return;
         }
-        bool sichtbar = (ci.flags & 1) != 0 && ci.hCursor != IntPtr.Zero;
+        bool sichtbar = (ci.flags & Win32.CURSOR_SHOWING) != 0 && ci.hCursor != IntPtr.Zero;
         var cursor = sichtbar ? ci.hCursor : ArrowCursor;
         if (cursor == IntPtr.Zero)
         {
