@@ -148,8 +148,7 @@ internal sealed class FileTransfer(RuntimeSettings settings, SessionRegistry reg
             : copied.Paths.Length > 0 ? copied.Paths
             : copied.ShellIdList is { } ids ? ShellIdList.ToPaths(ids)
             : [];
-        var (files, folders, missing) = await Task.Run(() => OfferPaths(paths, "Kopierte Dateien", peer));
-        return (files, folders, missing);
+        return await Task.Run(() => OfferPaths(paths, "Kopierte Dateien", peer));
     }
 
     /// <summary>Bietet markierte Einträge des Ordners <paramref name="folder"/> an; <c>Skipped</c> = nicht gefundene.</summary>

@@ -312,7 +312,7 @@ internal static partial class WebEndpoints
                 return Results.Json(new
                 {
                     ok = true, offer.Token, offer.Version, offer.Current,
-                    relation = (int)offer.Relation,
+                    relation = offer.Relation,
                     offer.CanInstall, offer.Reason
                 });
             }
