@@ -76,10 +76,10 @@ public partial class LicenseWindow : Window
             ? $"{_control.HostName}  ·  PC-Kennung {MachineId.Short(license.Machine)}"
             : _control.HostName;
 
-        var edition = Tone(license.Pro ? "CyanBrush" : "MutedBrush");
+        var editionBrush = Tone(license.Pro ? "CyanBrush" : "MutedBrush");
         EditionText.Text = license.Pro ? "PRO" : "Standard";
-        EditionText.Foreground = edition;
-        EditionPill.BorderBrush = edition;
+        EditionText.Foreground = editionBrush;
+        EditionPill.BorderBrush = editionBrush;
 
         (StatusGlyph.Text, StatusGlyph.Foreground) = !available ? ("\uE7BA", Tone("BadBrush"))
             : license.Pro ? ("\uE73E", Tone("OkBrush"))

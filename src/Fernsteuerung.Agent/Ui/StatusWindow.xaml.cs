@@ -135,7 +135,7 @@ public partial class StatusWindow : Window
         string glyph, title, text, tone;
         string? action = null;
         _rightsAction = null;
-        void Elevate() => _rightsAction = _tray.RestartElevated;
+        void OfferElevation() => _rightsAction = _tray.RestartElevated;
 
         if (_control.IsService && available)
         {
@@ -148,7 +148,7 @@ public partial class StatusWindow : Window
                 text += " Einstellungen ändern geht nur, wenn dieses Fenster mit Adminrechten läuft.";
                 if (!Native.Elevation.IsElevated)
                 {
-                    Elevate();
+                    OfferElevation();
                     action = "Mit Adminrechten öffnen";
                 }
             }
@@ -166,7 +166,7 @@ public partial class StatusWindow : Window
             }
             else
             {
-                Elevate();
+                OfferElevation();
                 action = "Mit Adminrechten öffnen";
             }
         }
@@ -184,7 +184,7 @@ public partial class StatusWindow : Window
             (title, text) = ("Läuft mit Standardrechten",
                 "Fenster mit Adminrechten (Task-Manager, Installationen) nehmen keine " +
                 "Eingaben an.");
-            Elevate();
+            OfferElevation();
             action = "Mit Adminrechten neu starten";
         }
 
@@ -198,8 +198,6 @@ public partial class StatusWindow : Window
 
     private HistoryRowItem HistoryRow(HistoryEntry entry)
     {
-        string who = entry.Peer;
-        string address = entry.Address;
         Brush marker = (Brush)FindResource(entry.Kind switch
         {
             "locked" => "BadBrush",
@@ -212,7 +210,7 @@ public partial class StatusWindow : Window
             "failed" => $"{entry.When:HH:mm} · falsches Passwort",
             _ => $"{entry.When:HH:mm} · {Duration(entry.Seconds)}",
         };
-        return new HistoryRowItem(who, address, marker, when);
+        return new HistoryRowItem(entry.Peer, entry.Address, marker, when);
     }
 
     private static string Duration(int seconds) => seconds switch

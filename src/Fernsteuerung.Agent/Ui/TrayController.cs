@@ -109,8 +109,8 @@ internal sealed class TrayController : IDisposable
         _control.Notice += OnNotice;
 
         // Im Hintergrundthread – das Menü und die Steuerung gehören dem UI-Thread.
-        _waits.Add(ThreadPool.RegisterWaitForSingleObject(_instance.Show, (_, _) => OnUi(ShowStatus), null, -1, false));
-        _waits.Add(ThreadPool.RegisterWaitForSingleObject(_instance.Quit, (_, _) => OnUi(Exit), null, -1, true));
+        _waits.Add(ThreadPool.RegisterWaitForSingleObject(_instance.Show, (_, _) => OnUi(ShowStatus), null, Timeout.Infinite, false));
+        _waits.Add(ThreadPool.RegisterWaitForSingleObject(_instance.Quit, (_, _) => OnUi(Exit), null, Timeout.Infinite, true));
 
         UpdateState();
     }
@@ -334,8 +334,7 @@ internal sealed class TrayController : IDisposable
 
     private void AskExit()
     {
-        var dienst = _control.IsService;
-        var antwort = dienst
+        var antwort = _control.IsService
             ? MessageWindow.Show(VisibleStatus, "Symbol ausblenden?",
                 "Die Fernsteuerung läuft als Windows-Dienst weiter – dieser PC bleibt fernsteuerbar. Das Symbol erscheint bei der nächsten Anmeldung wieder (oder über das Startmenü).",
                 DialogKind.Question, "Ausblenden", "Abbrechen")

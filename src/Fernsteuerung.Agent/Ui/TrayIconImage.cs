@@ -25,11 +25,11 @@ internal sealed class TrayIconImage : IDisposable
     {
         var size = Math.Max(16, GetSystemMetrics(SM_CXSMICON));
 
-        var ribbon = Frames.Value;
+        var frames = Frames.Value;
 
-        var frame = ribbon.Where(f => f.PixelWidth >= size)
+        var frame = frames.Where(f => f.PixelWidth >= size)
             .OrderBy(f => f.PixelWidth).FirstOrDefault()
-            ?? ribbon.OrderByDescending(f => f.PixelWidth).First();
+            ?? frames.OrderByDescending(f => f.PixelWidth).First();
 
         const int dotDiameter = 9;
         var visual = new DrawingVisual();
