@@ -155,7 +155,7 @@ internal static class ClipboardService
         if (data == 0) return null;
         try
         {
-            var text = new ReadOnlySpan<char>((void*)data, (int)((long)GlobalSize(handle) / 2));
+            var text = new ReadOnlySpan<char>((void*)data, (int)(GlobalSize(handle) / 2));
             var end = text.IndexOf('\0');
             return new string(end >= 0 ? text[..end] : text);
         }

@@ -53,7 +53,7 @@ sealed class KeepAwake : IDisposable
 
     /// <summary>Aktueller Ausführungsstatus von Windows (SystemExecutionState); 0, wenn unbekannt.</summary>
     private static uint ExecutionState()
-        => CallNtPowerInformation(16, 0, 0, out var state, (uint)sizeof(uint)) == 0 ? state : 0;
+        => CallNtPowerInformation(16, 0, 0, out var state, sizeof(uint)) == 0 ? state : 0;
 
     public bool Set(bool awake)
     {
@@ -64,19 +64,19 @@ sealed class KeepAwake : IDisposable
             if (awake)
             {
                 if (_request == 0 && !Create()) return false;
-                var rekeyed = PowerSetRequest(_request, PowerRequestSystemRequired);
+                var systemKept = PowerSetRequest(_request, PowerRequestSystemRequired);
                 var displayKept = PowerSetRequest(_request, PowerRequestDisplayRequired);
-                _active = rekeyed;
-                if (!rekeyed)
+                _active = systemKept;
+                if (!systemKept)
                 {
                     Log.Warn($"Energiesparmodus ließ sich nicht verhindern (Fehler {Marshal.GetLastWin32Error()}).");
                     return false;
                 }
-                var manifested = (ExecutionState() & ES_SYSTEM_REQUIRED) != 0;
+                var confirmed = (ExecutionState() & ES_SYSTEM_REQUIRED) != 0;
                 Log.Info((displayKept
                     ? "Verbunden: Energiesparmodus und Bildschirmabschaltung sind ausgesetzt"
                     : "Verbunden: Energiesparmodus ist ausgesetzt")
-                    + (manifested ? " (von Windows bestätigt)." : "."));
+                    + (confirmed ? " (von Windows bestätigt)." : "."));
                 return true;
             }
 

@@ -4,7 +4,7 @@ namespace Fernsteuerung.Agent.Setup;
 internal sealed class InstallOptions
 {
     public required string InstallDir { get; init; }
-    public int Port { get; init; } = 47443;
+    public int Port { get; init; } = Config.AgentConfig.DefaultPort;
     public bool Autostart { get; init; } = true;
     public bool Service { get; init; } = true;
     public bool AllowSecureAttention { get; init; } = true;
